@@ -1,0 +1,86 @@
+using System.Net.Http;
+using Torch;
+using Torch.API;
+using Torch.API.Managers;
+using Torch.API.Plugins;
+using Torch.API.Session;
+using Torch.Session;
+using Torch.Views;
+
+using NLog;
+using Sandbox.Game.GameSystems.BankingAndCurrency;
+using Garsadex;
+
+namespace Garsadex
+{
+	public static class KeenEcoAdapter
+	{
+
+
+		public static long GetBlance(long walletID)
+		{
+			if (Sandbox.Game.GameSystems.BankingAndCurrency.MyBankingSystem.Static.TryGetAccountInfo(walletID, out MyAccountInfo acc))
+			{
+				return acc.Balance;
+			}
+			else
+			{
+				string v = "(GetBlance) - wallet not found for walletID: " + walletID.ToString();
+				RewardsPlugin.SomeLog(v);
+				return 0;
+			}
+		}
+
+
+
+		public static bool CanPay(long walletID, long amount)
+		{
+			if (Sandbox.Game.GameSystems.BankingAndCurrency.MyBankingSystem.Static.TryGetAccountInfo(walletID, out MyAccountInfo acc))
+			{
+				if (acc.Balance >= amount)
+					return true;
+				else
+					return false;
+			}
+			else
+			{
+				string v = "(CanPay) - wallet not found for walletID: " + walletID.ToString();
+				RewardsPlugin.SomeLog(v);
+				return false;
+			}
+		}
+
+
+		public static bool ChangeWalletBalance(long walletID, long amount)
+		{
+			if (Sandbox.Game.GameSystems.BankingAndCurrency.MyBankingSystem.Static.TryGetAccountInfo(walletID, out MyAccountInfo acc))
+			{
+				if (amount > 0)
+				{
+					if (Sandbox.Game.GameSystems.BankingAndCurrency.MyBankingSystem.ChangeBalance(walletID, amount))
+					{
+						return true;
+					}
+				}
+				else
+				{
+					if (acc.Balance < amount)
+					{//если на аккаунте меньше нуля, обнуляет
+						acc.Balance = 0;
+						return true;
+					}
+					else //иначе снимает красиво
+					if (Sandbox.Game.GameSystems.BankingAndCurrency.MyBankingSystem.ChangeBalance(walletID, amount))
+					{
+						return true;
+					}
+				}
+			}
+			{
+				string v = "(ChangeWalletBalance) - wallet not found for walletID :" + walletID.ToString();
+				RewardsPlugin.SomeLog(v);
+				return false;
+			}
+		}
+	}
+}
