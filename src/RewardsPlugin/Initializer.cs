@@ -26,7 +26,7 @@ using VRage.Utils;
 using VRage.Serialization;
 using VRageMath;
 using NLog;
-using Garsadex.Util;
+using static Garsadex.Util;
 using Torch;
 using Torch.API;
 using Torch.API.Plugins;
@@ -137,7 +137,7 @@ namespace Garsadex
             }
         }
 
-        public static void SomeLog(string msg, int lvl)
+        public static void SomeLog(string msg, int lvl = 0)
         {
             if (lvl > Instance.Config.LogLevel) return;
             switch (lvl)

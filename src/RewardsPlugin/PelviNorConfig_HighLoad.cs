@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using System.Reflection;
 using System.Xml.Serialization;
-using Garsadex.Util;
+using static Garsadex.Util;
 using Sandbox.Common.ObjectBuilders;
 using Sandbox.Engine.Platform;
 using Torch;

@@ -41,7 +41,7 @@ namespace Garsadex
                 MessageBox.Show("Please run server for get all items definitions from the game and mods.", "Oops", MessageBoxButton.OK);
                 return;
             }
-            var f = new RulesForm_Votes() { Owner = GetWindow(this), DataContext = DataContext, WindowStartupLocation = System.Windows.WindowStartupLocation.CenterOwner };
+            var f = new RulesForm_Votes() { Owner = Window.GetWindow(this), DataContext = DataContext, WindowStartupLocation = System.Windows.WindowStartupLocation.CenterOwner };
             f.ShowDialog();
         }
 
@@ -52,13 +52,13 @@ namespace Garsadex
                 MessageBox.Show("Please run server for get all items definitions from the game and mods.", "Oops", MessageBoxButton.OK);
                 return;
             }
-            var f = new RulesForm_Playtime() { Owner = GetWindow(this), DataContext = DataContext, WindowStartupLocation = System.Windows.WindowStartupLocation.CenterOwner };
+            var f = new RulesForm_Playtime() { Owner = Window.GetWindow(this), DataContext = DataContext, WindowStartupLocation = System.Windows.WindowStartupLocation.CenterOwner };
             f.ShowDialog();
         }
 
         private void Button_Click(object sender, RoutedEventArgs e)
         {
-            var f = new Spelling_dictionaryForm() { Owner = GetWindow(this), DataContext = DataContext, WindowStartupLocation = System.Windows.WindowStartupLocation.CenterOwner };
+            var f = new Spelling_dictionaryForm() { Owner = Window.GetWindow(this), DataContext = DataContext, WindowStartupLocation = System.Windows.WindowStartupLocation.CenterOwner };
             f.ShowDialog();
         }
     }

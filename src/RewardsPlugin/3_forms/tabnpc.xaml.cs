@@ -31,7 +31,7 @@ namespace Garsadex
 
         private void DestroyNPCreward_Click(object sender, System.Windows.RoutedEventArgs e)
         {
-            var f = new NPC_ListConfigs() { Owner = GetWindow(this), DataContext = this.DataContext, WindowStartupLocation = WindowStartupLocation.CenterOwner };
+            var f = new NPC_ListConfigs() { Owner = Window.GetWindow(this), DataContext = this.DataContext, WindowStartupLocation = WindowStartupLocation.CenterOwner };
             f.ShowDialog();
         }
     }
