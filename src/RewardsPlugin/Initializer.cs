@@ -98,11 +98,8 @@ namespace Garsadex
         {
             Instance = this;
             _init = true;
-            _control?.Dispatcher.Invoke(() =>
-            {
-                _control.IsEnabled = true;
-                _control.DataContext = Config;
-            });
+            if (!Torch.Config.NoGui)
+                InitializeControl();
 
             if (_config.Data.Enabled)
             {
@@ -112,7 +109,15 @@ namespace Garsadex
             }
             else
                 Log.Warn($"GarsadexRewards disabled");
+        }
 
+        private void InitializeControl()
+        {
+            _control?.Dispatcher.Invoke(() =>
+            {
+                _control.IsEnabled = true;
+                _control.DataContext = Config;
+            });
             tabecon?.Refresh();
         }
 

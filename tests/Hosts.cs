@@ -1,0 +1,35 @@
+// The tests' one stand-in Torch server (Util keeps the first chat manager it finds), and a
+// plugin on it with its own storage folder, started as Torch starts it.
+using System;
+using System.IO;
+using System.Threading;
+using Garsadex;
+using Garsadex.Example;
+using Torch;
+using Xunit;
+
+namespace GarsadexRewards.Tests
+{
+    public static class Hosts
+    {
+        public static readonly TorchServer Server = new TorchServer();
+
+        /// <summary>Init, the test's settings, then a new session; Update has not run yet.</summary>
+        public static Host Start(Action<PelviNorConfig> configure)
+        {
+            var host = new Host(Server, Directory.CreateTempSubdirectory().FullName);
+            host.Init();
+            configure(host.Config);
+            host.OpenSession();
+            return host;
+        }
+
+        public static void WaitFor(Func<bool> condition)
+        {
+            var end = DateTime.UtcNow.AddSeconds(10);
+            while (!condition() && DateTime.UtcNow < end)
+                Thread.Sleep(20);
+            Assert.True(condition());
+        }
+    }
+}
