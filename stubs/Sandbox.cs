@@ -62,6 +62,7 @@ namespace Sandbox.Game
 
         private void AddItemsInternal(MyFixedPoint amount, MyObjectBuilder_PhysicalObject item, uint? itemId, int index, bool stack, int a, int b)
         {
+            if (amount == 0) return;
             var id = item is MyObjectBuilder_BlockItem block ? block.BlockDefId : item.GetId();
             lock (m_items) m_items[id] = GetItemAmount(id) + amount;
         }

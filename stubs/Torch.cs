@@ -105,6 +105,7 @@ namespace Torch
             MyDefinitionManager.Static = new MyDefinitionManager();
             MyEntities.Clear();
             Multiplayer.Clear();
+            lock (Chat.Sent) Chat.Sent.Clear();
             MyAPIGateway.Session = MySession.Static;
             CurrentSession = this;
             GameState = TorchGameState.Loaded;

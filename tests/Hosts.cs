@@ -1,7 +1,9 @@
 // The tests' one stand-in Torch server (Util keeps the first chat manager it finds), and a
 // plugin on it with its own storage folder, started as Torch starts it.
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using Garsadex;
 using Garsadex.Example;
@@ -23,6 +25,11 @@ namespace GarsadexRewards.Tests
             host.OpenSession();
             return host;
         }
+
+        public static List<string> Said(ulong steamId) => Server.Chat.To(steamId).Select(m => m.Message).ToList();
+
+        public static PelviNorConfig.RewardRule Rule(string type, string subtype, float amount, float chance = 1) =>
+            new PelviNorConfig.RewardRule { TargetTypeIdString = type, TargetSubtypeId = subtype, Amount = amount, Chance = chance };
 
         public static void WaitFor(Func<bool> condition)
         {

@@ -234,7 +234,6 @@ namespace Garsadex.Systems
                 {
                     Util.MoneyRewardPlayer(player.Identity.IdentityId, (decimal)f.Amount,0);
                     Util.MoneyRewardPlayer((long)playerNPCSID, -(decimal)f.Amount, 0);
-                    return true; 
                 } 
                 else { RewardsPlugin.SomeLog("У нпс кончились деньги!", 1); }
             }
