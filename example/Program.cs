@@ -8,6 +8,7 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using Stubs;
 using Torch;
 using VRageMath;
 
@@ -21,6 +22,7 @@ namespace Garsadex.Example
             var host = new Host(new TorchServer(), Path.GetFullPath(args[0]));
             host.Init();
             host.OpenSession();
+            var site = Serve(host.Config.VoteApiUrl);
 
             var lines = new ConcurrentQueue<string>();
             bool ended = false;
@@ -36,7 +38,7 @@ namespace Garsadex.Example
             for (long updates = 1; ; updates++)
             {
                 while (clock.Elapsed >= resume && lines.TryDequeue(out var line))
-                    resume = clock.Elapsed + Do(host, line);
+                    resume = clock.Elapsed + Do(host, site, line);
                 if (Volatile.Read(ref ended) && lines.IsEmpty && clock.Elapsed >= resume) break;
                 host.Tick();
                 Print(host);
@@ -53,8 +55,15 @@ namespace Garsadex.Example
             foreach (var line in host.NewChat()) Console.WriteLine(line);
         }
 
+        /// <summary>The replacement of the outside sites, where the config names an address on this machine.</summary>
+        private static WebSite Serve(params string[] urls)
+        {
+            var local = urls.Where(u => Uri.TryCreate(u, UriKind.Absolute, out var uri) && uri.IsLoopback).ToArray();
+            return local.Length > 0 ? new WebSite(local) : null;
+        }
+
         /// <summary>Acts on one line; returns how long the game runs on before the next.</summary>
-        private static TimeSpan Do(Host host, string line)
+        private static TimeSpan Do(Host host, WebSite site, string line)
         {
             var w = line.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
             if (w.Length == 0 || w[0].StartsWith("#")) return TimeSpan.Zero;
@@ -91,6 +100,10 @@ namespace Garsadex.Example
                     case "destroy":
                         host.Destroy(long.Parse(w[1]), w[2], w.Length > 3 ? Steam(3) : 0);
                         Console.WriteLine($"{w[2]} of {w[1]} destroyed" + (w.Length > 3 ? " by " + w[3] : ""));
+                        break;
+                    case "vote":
+                        site.Vote(host.Config.ApiKey, Steam(1));
+                        Console.WriteLine($"{w[1]} voted on the vote site");
                         break;
                     case "show":
                         Console.WriteLine(host.Show(Steam(1)));

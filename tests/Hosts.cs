@@ -4,9 +4,12 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Threading;
 using Garsadex;
 using Garsadex.Example;
+using Stubs;
 using Torch;
 using Xunit;
 
@@ -15,12 +18,25 @@ namespace GarsadexRewards.Tests
     public static class Hosts
     {
         public static readonly TorchServer Server = new TorchServer();
+        public static readonly string SiteUrl = FreeUrl();
+        public static readonly WebSite Site = new WebSite(SiteUrl);
 
-        /// <summary>Init, the test's settings, then a new session; Update has not run yet.</summary>
+        private static string FreeUrl()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return "http://127.0.0.1:" + port + "/api/";
+        }
+
+        /// <summary>Init, a key of its own on the replacement sites, the test's settings, then a new session; Update has not run yet.</summary>
         public static Host Start(Action<PelviNorConfig> configure)
         {
             var host = new Host(Server, Directory.CreateTempSubdirectory().FullName);
             host.Init();
+            host.Config.ApiKey = Guid.NewGuid().ToString("N");
+            host.Config.VoteApiUrl = SiteUrl;
             configure(host.Config);
             host.OpenSession();
             return host;

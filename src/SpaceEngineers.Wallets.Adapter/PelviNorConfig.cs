@@ -44,6 +44,9 @@ namespace Garsadex
 		private string _apikey;
 		public string ApiKey { get => _apikey; set => SetValue(ref _apikey, value); }
 
+		private string _voteApiUrl = "https://space-engineers.com/api/";
+		public string VoteApiUrl { get => _voteApiUrl; set => SetValue(ref _voteApiUrl, value); }
+
 
 		private bool _rewardForPlayTimeEnabled = false;
 		public bool RewardForPlayTimeEnabled { get => _rewardForPlayTimeEnabled; set => SetValue(ref _rewardForPlayTimeEnabled, value); }

@@ -59,14 +59,14 @@ namespace Garsadex
 
         public static bool isUserVoted(ulong steamid)
         {
-            var response = client.GetStringAsync("https://space-engineers.com/api/?object=votes&element=claim&key=" + RewardsPlugin.Instance.Config.ApiKey + "&steamid=" + steamid.ToString());
+            var response = client.GetStringAsync(RewardsPlugin.Instance.Config.VoteApiUrl + "?object=votes&element=claim&key=" + RewardsPlugin.Instance.Config.ApiKey + "&steamid=" + steamid.ToString());
             response.Wait();
             RewardsPlugin.SomeLog("User Voted = " + ((int.Parse(response.Result)) == 1 | (int.Parse(response.Result) == 2) ? "yes" : "no"), 3);
             return response.Result == "1" | response.Result == "2";
         }
         public static bool isUserClaimed(ulong steamid)
         {
-            var response = client.GetStringAsync("https://space-engineers.com/api/?object=votes&element=claim&key=" + RewardsPlugin.Instance.Config.ApiKey + "&steamid=" + steamid.ToString());
+            var response = client.GetStringAsync(RewardsPlugin.Instance.Config.VoteApiUrl + "?object=votes&element=claim&key=" + RewardsPlugin.Instance.Config.ApiKey + "&steamid=" + steamid.ToString());
             response.Wait();
             RewardsPlugin.SomeLog("User claimed = " + ((int.Parse(response.Result)) == 2 ? "yes" : "no"), 3);
             return response.Result == "2";
@@ -109,7 +109,7 @@ namespace Garsadex
 
         public static void ClaimUser(ulong steamid)
         {
-            var response = client.GetStringAsync("https://space-engineers.com/api/?action=post&object=votes&element=claim&key=" + RewardsPlugin.Instance.Config.ApiKey + "&steamid=" + steamid.ToString());
+            var response = client.GetStringAsync(RewardsPlugin.Instance.Config.VoteApiUrl + "?action=post&object=votes&element=claim&key=" + RewardsPlugin.Instance.Config.ApiKey + "&steamid=" + steamid.ToString());
         }
 
         public static void SendMsg(string msg, ulong SteamId)
