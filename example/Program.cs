@@ -22,7 +22,7 @@ namespace Garsadex.Example
             var host = new Host(new TorchServer(), Path.GetFullPath(args[0]));
             host.Init();
             host.OpenSession();
-            var site = Serve(host.Config.VoteApiUrl);
+            var site = Serve(host.Config.VoteApiUrl, host.Config.EShopUrl);
 
             var lines = new ConcurrentQueue<string>();
             bool ended = false;
@@ -104,6 +104,10 @@ namespace Garsadex.Example
                     case "vote":
                         site.Vote(host.Config.ApiKey, Steam(1));
                         Console.WriteLine($"{w[1]} voted on the vote site");
+                        break;
+                    case "order":
+                        site.Order(host.Config.EShopKey, Steam(1), w[2], w[3], decimal.Parse(w[4], CultureInfo.InvariantCulture));
+                        Console.WriteLine($"{w[1]} ordered {w[4]} {w[2]}/{w[3]} on the web shop");
                         break;
                     case "show":
                         Console.WriteLine(host.Show(Steam(1)));

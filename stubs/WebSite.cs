@@ -1,5 +1,5 @@
 // A small working replacement of the outside web servers that the plugin asks: the vote
-// site's API (votes and their claims). It is served over HTTP on this machine and keeps its
+// site's API (votes and their claims) and the web shop (orders and their delivery). It is served over HTTP on this machine and keeps its
 // state per server key and steam id.
 using System;
 using System.Collections.Generic;
@@ -15,6 +15,7 @@ namespace Stubs
     {
         private readonly HttpListener m_listener = new HttpListener();
         private readonly Dictionary<(string, ulong), int> m_votes = new Dictionary<(string, ulong), int>();
+        private readonly Dictionary<(string, ulong), List<string>> m_orders = new Dictionary<(string, ulong), List<string>>();
 
         /// <summary>Serves the site at each address given (scheme, host and port count; the path does not).</summary>
         public WebSite(params string[] urls)
@@ -35,6 +36,23 @@ namespace Stubs
         public int VoteState(string key, ulong steamId)
         {
             lock (m_votes) return m_votes.TryGetValue((key, steamId), out var state) ? state : 0;
+        }
+
+        /// <summary>An order on the web shop of the server with that key.</summary>
+        public void Order(string key, ulong steamId, string typeId, string subtypeId, decimal amount)
+        {
+            lock (m_orders)
+            {
+                if (!m_orders.TryGetValue((key, steamId), out var orders))
+                    m_orders[(key, steamId)] = orders = new List<string>();
+                orders.Add(typeId + " " + subtypeId + " " + amount.ToString(System.Globalization.CultureInfo.InvariantCulture));
+            }
+        }
+
+        /// <summary>The orders not yet delivered, one line an item: TypeId SubtypeId Amount.</summary>
+        public List<string> Unclaimed(string key, ulong steamId)
+        {
+            lock (m_orders) return m_orders.TryGetValue((key, steamId), out var orders) ? orders.ToList() : new List<string>();
         }
 
         private async Task Serve()
@@ -66,6 +84,16 @@ namespace Stubs
                         if (state != 1) return "0";
                         m_votes[who] = 2;
                         return "1";
+                    }
+                case "orders/unclaimed":
+                    return string.Join("\n", Unclaimed(who.Item1, steamId));
+                case "orders/claim":
+                    if (!post) return "Error: claim is a post";
+                    lock (m_orders)
+                    {
+                        int count = Unclaimed(who.Item1, steamId).Count;
+                        m_orders.Remove(who);
+                        return count.ToString();
                     }
                 default:
                     return "Error: unknown request";

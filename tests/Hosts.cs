@@ -36,7 +36,8 @@ namespace GarsadexRewards.Tests
             var host = new Host(Server, Directory.CreateTempSubdirectory().FullName);
             host.Init();
             host.Config.ApiKey = Guid.NewGuid().ToString("N");
-            host.Config.VoteApiUrl = SiteUrl;
+            host.Config.VoteApiUrl = host.Config.EShopUrl = SiteUrl;
+            host.Config.EShopKey = host.Config.ApiKey;
             configure(host.Config);
             host.OpenSession();
             return host;

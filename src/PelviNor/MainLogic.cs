@@ -46,6 +46,7 @@ namespace Garsadex
         public Dictionary<ulong, DateTime> CommandsTimeouts = new Dictionary<ulong, DateTime>();
         public MainLogic()
         {
+            m_SEWA = new SEWA();
             m_queueThread = new Thread(ProcessMsgQueue);
             m_queueThread.Priority = ThreadPriority.BelowNormal;
             m_queueThread.Start();
@@ -93,6 +94,9 @@ namespace Garsadex
                                 break;
                             case Util.ItemType.EntityAdd:
                                 EntityAdd(MsgInfo);
+                                break;
+                            case Util.ItemType.CheckOrdersFromShop:
+                                m_SEWA.CheckOrdersFromShop(MsgInfo);
                                 break;
                         }
                     }

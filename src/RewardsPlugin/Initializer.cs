@@ -78,7 +78,7 @@ namespace Garsadex
             if (_config.Data.SpellDictionary == null)
                 _config.Data.SpellDictionary = new List<PelviNorConfig.Translate>();
 
-            if (isConfigCorrupted || _config.Data.SpellDictionary.Count < 7)
+            if (isConfigCorrupted || _config.Data.SpellDictionary.Count < 10)
             {
                 _config.Data.SpellDictionary.Clear();
 
@@ -91,6 +91,8 @@ namespace Garsadex
 
                 _config.Data.SpellDictionary.Add(new PelviNorConfig.Translate() { Key = "Thanks for the vote!", Value = "Thanks for the vote!" });
                 _config.Data.SpellDictionary.Add(new PelviNorConfig.Translate() { Key = "You got reward for Destroy NPC!", Value = "You got reward for destroy NPC!" });
+                _config.Data.SpellDictionary.Add(new PelviNorConfig.Translate() { Key = "Your web shop orders are delivered!", Value = "Your web shop orders are delivered!" });
+                _config.Data.SpellDictionary.Add(new PelviNorConfig.Translate() { Key = "You have no unclaimed web shop orders.", Value = "You have no unclaimed web shop orders." });
             }
         }
 

@@ -81,6 +81,10 @@ namespace Garsadex
 
 		public string EShopKey { get => _EShopKey; set => SetValue(ref _EShopKey, value); }
 
+		private string _EShopUrl;
+
+		public string EShopUrl { get => _EShopUrl; set => SetValue(ref _EShopUrl, value); }
+
 
 
 		private List<Translate> _SpellDictionary;
