@@ -18,7 +18,7 @@ namespace Garsadex
         private void btn_editRules_Click(object sender, System.Windows.RoutedEventArgs e)
         {
             var item = (ListBoxItem)List.ContainerFromElement((Button)sender);
-            List.SelectedItem = item;
+            List.SelectedItem = item.Content;
             if (List.SelectedItem is PelviNorConfig.DestroyNPC_Rule rule)
             {
                 var f = new NPC_DestroyBlocksList(Config, rule) { Owner = GetWindow(this), DataContext = this.DataContext, WindowStartupLocation = WindowStartupLocation.CenterOwner };
