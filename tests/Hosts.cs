@@ -11,6 +11,7 @@ using Garsadex;
 using Garsadex.Example;
 using Stubs;
 using Torch;
+using VRage.Game.Entity;
 using Xunit;
 
 namespace GarsadexRewards.Tests
@@ -47,6 +48,9 @@ namespace GarsadexRewards.Tests
 
         public static PelviNorConfig.RewardRule Rule(string type, string subtype, float amount, float chance = 1) =>
             new PelviNorConfig.RewardRule { TargetTypeIdString = type, TargetSubtypeId = subtype, Amount = amount, Chance = chance };
+
+        /// <summary>How much of an item (Type/Subtype) the entity's inventory holds.</summary>
+        public static int Amount(MyEntity entity, string item) => (int)(decimal)entity.GetInventory().GetItemAmount(Host.Id(item));
 
         public static void WaitFor(Func<bool> condition)
         {

@@ -35,7 +35,7 @@ namespace GarsadexRewards.Tests
         }
 
         private static int Iron(Host host, ulong steamId) =>
-            (int)(decimal)host.Player(steamId).Character.GetInventory().GetItemAmount(Host.Id("Ingot/Iron"));
+            Amount(host.Player(steamId).Character, "Ingot/Iron");
 
         [Fact]
         public void ADestroyedNpcBlockRewardsTheAttacker_WithCashOutOfTheNpcsWallet()

@@ -27,7 +27,7 @@ namespace GarsadexRewards.Tests
 
             WaitFor(() => Said(Alice).Contains("You got reward for play time!"));
             Assert.Equal(500, host.Balance(player.Identity.IdentityId));
-            Assert.Equal(20, (int)(decimal)player.Character.GetInventory().GetItemAmount(Host.Id("Ingot/Gold")));
+            Assert.Equal(20, Amount(player.Character, "Ingot/Gold"));
             var time = host.Plugin.ConfigH.TimeCache[Alice];
             Assert.True(time.playTime >= 120);
 
@@ -51,7 +51,7 @@ namespace GarsadexRewards.Tests
             host.Command(Alice, "!rewardadm");
 
             Assert.Equal(100, host.Balance(player.Identity.IdentityId));
-            Assert.Equal(10, (int)(decimal)player.Character.GetInventory().GetItemAmount(Host.Id("Ingot/Iron")));
+            Assert.Equal(10, Amount(player.Character, "Ingot/Iron"));
             Assert.Contains("You got reward for your vote!", Said(Alice));
         }
 
@@ -67,7 +67,7 @@ namespace GarsadexRewards.Tests
             host.Tick();
             host.Command(Alice, "!rewardtime");
 
-            Assert.Equal(30, (int)(decimal)player.Character.GetInventory().GetItemAmount(Host.Id("Ore/Ice")));
+            Assert.Equal(30, Amount(player.Character, "Ore/Ice"));
             Assert.Contains("You got reward for play time!", Said(Alice));
         }
 
@@ -96,13 +96,13 @@ namespace GarsadexRewards.Tests
             var cargo = host.Ship(Alice);
             host.Tick();
             host.Command(Alice, "!rewardtime");
-            Assert.Equal(400, (int)(decimal)player.Character.GetInventory().GetItemAmount(Host.Id("Ingot/Iron")));
-            Assert.Equal(100, (int)(decimal)cargo.GetInventory().GetItemAmount(Host.Id("Ingot/Iron")));
+            Assert.Equal(400, Amount(player.Character, "Ingot/Iron"));
+            Assert.Equal(100, Amount(cargo, "Ingot/Iron"));
 
             host.Config.ForceInvPush = true;
             host.Command(Alice, "!rewardtime");
-            Assert.Equal(900, (int)(decimal)player.Character.GetInventory().GetItemAmount(Host.Id("Ingot/Iron")));
-            Assert.Equal(100, (int)(decimal)cargo.GetInventory().GetItemAmount(Host.Id("Ingot/Iron")));
+            Assert.Equal(900, Amount(player.Character, "Ingot/Iron"));
+            Assert.Equal(100, Amount(cargo, "Ingot/Iron"));
         }
 
         [Fact]

@@ -30,7 +30,7 @@ namespace GarsadexRewards.Tests
 
             WaitFor(() => Said(Alice).Contains("Your web shop orders are delivered!"));
             Assert.Equal(1000, host.Balance(host.Player(Alice).Identity.IdentityId));
-            Assert.Equal(50, (int)(decimal)host.Player(Alice).Character.GetInventory().GetItemAmount(Host.Id("Ingot/Gold")));
+            Assert.Equal(50, Amount(host.Player(Alice).Character, "Ingot/Gold"));
             WaitFor(() => Site.Unclaimed(host.Config.EShopKey, Alice).Count == 0);
 
             host.Config.CommandSpamCooldownSeconds = 0;

@@ -33,7 +33,7 @@ namespace GarsadexRewards.Tests
 
             WaitFor(() => Said(Alice).Contains("Thanks for the vote!"));
             Assert.Equal(100, host.Balance(host.Player(Alice).Identity.IdentityId));
-            Assert.Equal(10, (int)(decimal)host.Player(Alice).Character.GetInventory().GetItemAmount(Host.Id("Ingot/Gold")));
+            Assert.Equal(10, Amount(host.Player(Alice).Character, "Ingot/Gold"));
             WaitFor(() => Site.VoteState(host.Config.ApiKey, Alice) == 2);
 
             host.Config.CommandSpamCooldownSeconds = 0;
