@@ -1,6 +1,7 @@
 // The example: starts the plugin on the stand-in Torch without GUI, with its storage in the
-// folder named on the command line, calls Update 60 times a second, and acts on the lines
-// of standard input (see README). When they end, the plugin's queue finishes and it exits.
+// folder named on the command line, calls Update 60 times a second, and after each one acts
+// on the lines of standard input that are due (see README). When they end, the plugin's
+// queue finishes and it exits.
 using System;
 using System.Collections.Concurrent;
 using System.Diagnostics;
@@ -37,11 +38,11 @@ namespace Garsadex.Example
             var resume = TimeSpan.Zero;
             for (long updates = 1; ; updates++)
             {
+                host.Tick();
+                Print(host);
                 while (clock.Elapsed >= resume && lines.TryDequeue(out var line))
                     resume = clock.Elapsed + Do(host, site, line);
                 if (Volatile.Read(ref ended) && lines.IsEmpty && clock.Elapsed >= resume) break;
-                host.Tick();
-                Print(host);
                 var wait = TimeSpan.FromSeconds(updates / 60.0) - clock.Elapsed;
                 if (wait > TimeSpan.Zero) Thread.Sleep(wait);
             }
