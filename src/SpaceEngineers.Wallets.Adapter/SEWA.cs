@@ -19,8 +19,6 @@ namespace Garsadex
 {
 	public class SEWA
 	{
-		private static readonly HttpClient client = new HttpClient();
-
 		/// <summary>
 		/// Delivers the player's unclaimed web shop orders, one line an item: TypeId SubtypeId Amount
 		/// </summary>
@@ -36,7 +34,7 @@ namespace Garsadex
 				return;
 			}
 
-			var response = client.GetStringAsync(RewardsPlugin.Instance.Config.EShopUrl + "?object=orders&element=unclaimed&key=" + RewardsPlugin.Instance.Config.EShopKey + "&steamid=" + steamid.ToString());
+			var response = Util.client.GetStringAsync(RewardsPlugin.Instance.Config.EShopUrl + "?object=orders&element=unclaimed&key=" + RewardsPlugin.Instance.Config.EShopKey + "&steamid=" + steamid.ToString());
 			response.Wait();
 			var orders = response.Result.Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries);
 			if (orders.Length == 0)
@@ -66,7 +64,7 @@ namespace Garsadex
 				Util.AddToInventories(player, amount, definition.Id, RewardsPlugin.Instance.Config.ForceInvPush);
 			}
 
-			client.GetStringAsync(RewardsPlugin.Instance.Config.EShopUrl + "?action=post&object=orders&element=claim&key=" + RewardsPlugin.Instance.Config.EShopKey + "&steamid=" + steamid.ToString());
+			Util.client.GetStringAsync(RewardsPlugin.Instance.Config.EShopUrl + "?action=post&object=orders&element=claim&key=" + RewardsPlugin.Instance.Config.EShopKey + "&steamid=" + steamid.ToString());
 			Util.SendMsg(RewardsPlugin.Instance.Config.SpellDictionary[8].Value, steamid);
 		}
 	}

@@ -25,7 +25,7 @@ namespace Garsadex
 {
     public static class Util
     {
-        private static readonly HttpClient client = new HttpClient();
+        internal static readonly HttpClient client = new HttpClient();
         private static IChatManagerServer ChatMngr;
 
         public enum ItemType
