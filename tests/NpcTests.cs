@@ -13,7 +13,7 @@ namespace GarsadexRewards.Tests
         private const long Pirates = 900;
         private const string Armor = "CubeBlock/LargeBlockArmorBlock";
 
-        private static Host StartHunt(long npcBalance)
+        private static Host StartHunt(long npcBalance, bool twice = false)
         {
             var host = Start(cfg =>
             {
@@ -24,6 +24,8 @@ namespace GarsadexRewards.Tests
                 var npc = new PelviNorConfig.DestroyNPC_Rule { NPC_EntityID = Pirates, WalletID = Pirates, RuleName = "Pirates", Enabled = true };
                 npc.DropRules.Add(blocks);
                 cfg.RewardRules_DestroyNPC.Add(npc);
+                if (twice)
+                    cfg.RewardRules_DestroyNPC.Add(new PelviNorConfig.DestroyNPC_Rule { NPC_EntityID = Pirates, WalletID = Pirates, RuleName = "Pirates again", Enabled = true });
             });
             host.Npc(Pirates, "Pirates", npcBalance, new Vector3D(0, 0, 0), Armor, Armor, Armor);
             host.Join(Alice, "Alice");
@@ -47,6 +49,14 @@ namespace GarsadexRewards.Tests
             Assert.Equal(300, host.Balance(host.Player(Alice).Identity.IdentityId));
             Assert.Equal(700, host.Balance(Pirates));
             Assert.Equal(5, Iron(host, Alice));
+        }
+
+        [Fact]
+        public void ASecondRuleForTheSameNpcLeavesTheHuntToTheFirst()
+        {
+            var host = StartHunt(1000, twice: true);
+            host.Destroy(Pirates, Armor, Alice);
+            WaitFor(() => Iron(host, Alice) == 5);
         }
 
         [Fact]

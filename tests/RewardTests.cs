@@ -61,6 +61,7 @@ namespace GarsadexRewards.Tests
             var host = Start(cfg =>
             {
                 cfg.Enabled = true;
+                cfg.RewardRules_PlayTime.Add(Rule("Ingot", "Platinum", 5));
                 cfg.RewardRules_PlayTime.Add(Rule("Ore", "Ice", 30));
             });
             var player = host.Join(Alice, "Alice", admin: true);

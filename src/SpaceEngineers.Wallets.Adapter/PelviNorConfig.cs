@@ -110,7 +110,8 @@ namespace Garsadex
 						}
 					}
 				}
-				NPCList_SpeedBooster.Add(npcRule.NPC_EntityID, definitions);
+				if (!NPCList_SpeedBooster.ContainsKey(npcRule.NPC_EntityID))
+					NPCList_SpeedBooster.Add(npcRule.NPC_EntityID, definitions);
 			}
 		}
 

@@ -213,7 +213,7 @@ namespace Garsadex
                 if (commonDefinition == null)
                 {
                     RewardsPlugin.SomeLog("Cant find reward item definition: " + vdf.TargetTypeIdString + " " + vdf.TargetSubtypeId, 1);
-                    return;
+                    continue;
                 }
 
                 realItems.Add(new Tuple<MyDefinitionBase, decimal>(commonDefinition, (decimal)vdf.Amount));
