@@ -17,7 +17,7 @@ namespace Garsadex
 	{
 
 
-		public static long GetBlance(long walletID)
+		public static long GetBalance(long walletID)
 		{
 			if (Sandbox.Game.GameSystems.BankingAndCurrency.MyBankingSystem.Static.TryGetAccountInfo(walletID, out MyAccountInfo acc))
 			{
@@ -25,7 +25,7 @@ namespace Garsadex
 			}
 			else
 			{
-				string v = "(GetBlance) - wallet not found for walletID: " + walletID.ToString();
+				string v = "(GetBalance) - wallet not found for walletID: " + walletID.ToString();
 				RewardsPlugin.SomeLog(v);
 				return 0;
 			}

@@ -65,7 +65,7 @@ namespace Garsadex
             if (RewardsPlugin.Instance.Config.RewardforDestroyBlocks)
             {
                 m_NPC.Start();
-                RewardsPlugin.Instance.Config.kostil();
+                RewardsPlugin.Instance.Config.BuildNpcBlockDefinitions();
             }
         }
 
@@ -128,7 +128,7 @@ namespace Garsadex
                 MyCubeGrid myCubeGrid = MsgInfo.grid;
                 if (myCubeGrid.BigOwners.Count > 0)
                 {
-                    var owner = RewardsPlugin.Instance.Config.NPCList_SpeedBooster
+                    var owner = RewardsPlugin.Instance.Config.NpcBlockDefinitions
                         .FirstOrDefault(x => myCubeGrid.BigOwners.Contains(x.Key)).Key;
                     if (owner == 0)
                     {
@@ -232,7 +232,7 @@ namespace Garsadex
             bool isAFK = false;
             CheckForData(SteamId);
 
-            var temptime = GrabCurrentTime() - RewardsPlugin.Instance.ConfigH.TimeStamps[SteamId];
+            var elapsed = GrabCurrentTime() - RewardsPlugin.Instance.ConfigH.TimeStamps[SteamId];
             RewardsPlugin.Instance.ConfigH.TimeStamps[SteamId] = GrabCurrentTime();
             bool anticonfigAFK = true;
             if (anticonfigAFK)
@@ -241,18 +241,18 @@ namespace Garsadex
                 AddPosition(SteamId);
             }
 
-            Util.TimeInfo tempvar;
-            if (RewardsPlugin.Instance.ConfigH.TimeCache.TryGetValue(SteamId, out tempvar))
+            Util.TimeInfo timeInfo;
+            if (RewardsPlugin.Instance.ConfigH.TimeCache.TryGetValue(SteamId, out timeInfo))
             {
                 if (isAFK)
                 {
-                    tempvar.afkTime = tempvar.afkTime + temptime;
-                    RewardsPlugin.Instance.ConfigH.TimeCache[SteamId] = tempvar;
+                    timeInfo.afkTime = timeInfo.afkTime + elapsed;
+                    RewardsPlugin.Instance.ConfigH.TimeCache[SteamId] = timeInfo;
                 }
                 else
                 {
-                    tempvar.playTime += temptime;
-                    RewardsPlugin.Instance.ConfigH.TimeCache[SteamId] = tempvar;
+                    timeInfo.playTime += elapsed;
+                    RewardsPlugin.Instance.ConfigH.TimeCache[SteamId] = timeInfo;
                 }
             }
 
@@ -297,20 +297,20 @@ namespace Garsadex
                 var rewardtime = RewardsPlugin.Instance.ConfigH.TimeCache[SteamId].lastReward +
                                  RewardsPlugin.Instance.Config.Playtime_PointTimer;
                 var playtime = RewardsPlugin.Instance.ConfigH.TimeCache[SteamId].playTime;
-                var logic = (playtime >= rewardtime);
+                var isDue = (playtime >= rewardtime);
                 RewardsPlugin.SomeLog("1) lastReward: " + RewardsPlugin.Instance.ConfigH.TimeCache[SteamId].lastReward +
                                       " PointTimer: " + RewardsPlugin.Instance.Config.Playtime_PointTimer +
                                       " time for reward: " + rewardtime + " playtime: " + playtime +
-                                      " playtime >= time for reward?= " + logic + " Name = " +
+                                      " playtime >= time for reward?= " + isDue + " Name = " +
                                       Sync.Players.TryGetPlayerBySteamId(SteamId).DisplayName
                     , 4);
                 if (playtime >= rewardtime)
                 {
                     MessageQueue.Enqueue(new Util.MsgInfo {SteamId = SteamId, msgtype = Util.ItemType.PlayTime});
-                    Util.TimeInfo temp;
-                    RewardsPlugin.Instance.ConfigH.TimeCache.TryGetValue(SteamId, out temp);
-                    temp.lastReward = playtime;
-                    RewardsPlugin.Instance.ConfigH.TimeCache[SteamId] = temp;
+                    Util.TimeInfo timeInfo;
+                    RewardsPlugin.Instance.ConfigH.TimeCache.TryGetValue(SteamId, out timeInfo);
+                    timeInfo.lastReward = playtime;
+                    RewardsPlugin.Instance.ConfigH.TimeCache[SteamId] = timeInfo;
 
                     RewardsPlugin.SomeLog("2) lastReward: " + RewardsPlugin.Instance.ConfigH.TimeCache[SteamId]
                         .lastReward + "Name = " +
@@ -340,8 +340,8 @@ namespace Garsadex
             {
                 if (RewardsPlugin.Instance.ConfigH.TimeStamps.ContainsKey(SteamId))
                 {
-                    var temptime = GrabCurrentTime() - RewardsPlugin.Instance.ConfigH.TimeStamps[SteamId];
-                    return RewardsPlugin.Instance.ConfigH.TimeCache[SteamId].playTime + temptime;
+                    var elapsed = GrabCurrentTime() - RewardsPlugin.Instance.ConfigH.TimeStamps[SteamId];
+                    return RewardsPlugin.Instance.ConfigH.TimeCache[SteamId].playTime + elapsed;
                 }
 
                 return RewardsPlugin.Instance.ConfigH.TimeCache[SteamId].playTime;

@@ -28,7 +28,7 @@ namespace Garsadex
 		public int CommandSpamCooldownSeconds = 5;
 
 		[XmlIgnore]
-		public Dictionary<long, HashSet<VRage.Game.MyDefinitionId>> NPCList_SpeedBooster = new Dictionary<long, HashSet<VRage.Game.MyDefinitionId>>();
+		public Dictionary<long, HashSet<VRage.Game.MyDefinitionId>> NpcBlockDefinitions = new Dictionary<long, HashSet<VRage.Game.MyDefinitionId>>();
 
 		private bool _enable = false;
 		public bool Enabled { get => _enable; set => SetValue(ref _enable, value); }
@@ -92,9 +92,9 @@ namespace Garsadex
 		public List<Translate> SpellDictionary { get => _SpellDictionary; set => SetValue(ref _SpellDictionary, value); }
 
 
-		public void kostil()
+		public void BuildNpcBlockDefinitions()
 		{
-			NPCList_SpeedBooster.Clear();
+			NpcBlockDefinitions.Clear();
 			foreach (var npcRule in RewardRules_DestroyNPC)
 			{
 				var definitions = new HashSet<VRage.Game.MyDefinitionId>();
@@ -110,8 +110,8 @@ namespace Garsadex
 						}
 					}
 				}
-				if (!NPCList_SpeedBooster.ContainsKey(npcRule.NPC_EntityID))
-					NPCList_SpeedBooster.Add(npcRule.NPC_EntityID, definitions);
+				if (!NpcBlockDefinitions.ContainsKey(npcRule.NPC_EntityID))
+					NpcBlockDefinitions.Add(npcRule.NPC_EntityID, definitions);
 			}
 		}
 
@@ -167,7 +167,7 @@ namespace Garsadex
 			/// </summary>
 			public void RefreshBalance()
 			{
-				Balance = KeenEcoAdapter.GetBlance(_identityID).ToString();
+				Balance = KeenEcoAdapter.GetBalance(_identityID).ToString();
 				OnPropertyChanged(nameof(Balance));
 			}
 			/// <summary>
@@ -201,8 +201,8 @@ namespace Garsadex
 				}
 			}
 			[XmlIgnore]
-			public ICollection<string> TargetSteamIDs { get => ConstuctSteamids(); }
-			private List<string> ConstuctSteamids()
+			public ICollection<string> TargetSteamIDs { get => ConstructSteamIds(); }
+			private List<string> ConstructSteamIds()
 			{
 				var IDs = Sandbox.Game.Multiplayer.Sync.Players.GetAllIdentities();
 				var list = new List<string>();
@@ -211,7 +211,7 @@ namespace Garsadex
 					var steamid = Sandbox.Game.Multiplayer.Sync.Players.TryGetSteamId(id.IdentityId);
 					if (steamid != 0)
 					{
-						list.Add(id.DisplayName + " | " + steamid + " | " + KeenEcoAdapter.GetBlance(id.IdentityId));
+						list.Add(id.DisplayName + " | " + steamid + " | " + KeenEcoAdapter.GetBalance(id.IdentityId));
 					}
 				}
 				list.Sort();
@@ -241,8 +241,8 @@ namespace Garsadex
 				}
 			}
 			[XmlIgnore]
-			public ICollection<string> TargetIdentityIds { get => ConstuctIdentityIds(); }
-			private List<string> ConstuctIdentityIds()
+			public ICollection<string> TargetIdentityIds { get => ConstructIdentityIds(); }
+			private List<string> ConstructIdentityIds()
 			{
 				var IDs = Sandbox.Game.Multiplayer.Sync.Players.GetAllIdentities();
 				var list = new List<string>();
@@ -253,12 +253,12 @@ namespace Garsadex
 					{
 						if (_steamid == 0)
 						{
-							list.Add(id.DisplayName + " | " + id.IdentityId + " | " + KeenEcoAdapter.GetBlance(id.IdentityId));
+							list.Add(id.DisplayName + " | " + id.IdentityId + " | " + KeenEcoAdapter.GetBalance(id.IdentityId));
 
 						}
 						else if (steamid == this._steamid)
 						{
-							list.Add(id.DisplayName + " | " + id.IdentityId + " | " + KeenEcoAdapter.GetBlance(id.IdentityId));
+							list.Add(id.DisplayName + " | " + id.IdentityId + " | " + KeenEcoAdapter.GetBalance(id.IdentityId));
 						}
 
 					}
@@ -381,9 +381,9 @@ namespace Garsadex
 			public string TargetTypeIdString { get => _typeId; set { _typeId = value.Trim(); OnPropertyChanged(nameof(TargetTypeIdString)); OnPropertyChanged(nameof(TargetSubtypeIdOptions)); } }
 
 			[XmlIgnore]
-			public ICollection<string> TargetTypeIdOptions => ConstuctShit2();
+			public ICollection<string> TargetTypeIdOptions => ConstructTypeIdOptions();
 
-			private ICollection<string> ConstuctShit2()
+			private ICollection<string> ConstructTypeIdOptions()
 			{
 				var l = new List<Sandbox.Definitions.MyPhysicalItemDefinition>();
 
@@ -442,7 +442,7 @@ namespace Garsadex
 			[XmlIgnore]
 			public ICollection<string> TargetSubtypeIdOptions { get => TargetOptions(); }
 
-			private ICollection<string> ConstuctShit()
+			private ICollection<string> ConstructSubtypeIdOptions()
 			{
 				var l = new List<Sandbox.Definitions.MyPhysicalItemDefinition>();
 
@@ -464,7 +464,7 @@ namespace Garsadex
 
 			private ICollection<string> TargetOptions()
 			{
-				return this.ConstuctShit();
+				return this.ConstructSubtypeIdOptions();
 			}
 		}
 	}

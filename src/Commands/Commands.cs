@@ -98,7 +98,7 @@ namespace Garsadex.Commands
         [Permission(VRage.Game.ModAPI.MyPromoteLevel.Admin)]
         public void checkbalance(long WalletID)
         {
-            Context.Respond("Wallet balance: " + KeenEcoAdapter.GetBlance(WalletID));
+            Context.Respond("Wallet balance: " + KeenEcoAdapter.GetBalance(WalletID));
 
         }
         [Command("checkbalanceplayer", "Transfers money. From one wallet to another.")]
@@ -108,7 +108,7 @@ namespace Garsadex.Commands
 
             long PlayerWID = MySession.Static.Players.TryGetIdentityId((ulong)SteamID);
             if (PlayerWID == 0) { Context.Respond("Player not found"); return; }
-            Context.Respond("Wallet balance: " + KeenEcoAdapter.GetBlance(PlayerWID));
+            Context.Respond("Wallet balance: " + KeenEcoAdapter.GetBalance(PlayerWID));
 
         }
         [Command("addmoney", "Adds money to player/faction wallet. Needed EntityID (WalletID).")]
@@ -118,7 +118,7 @@ namespace Garsadex.Commands
 
             if (KeenEcoAdapter.ChangeWalletBalance(WalletID, amount))
             {
-                Context.Respond("Money add success, new balance: " + KeenEcoAdapter.GetBlance(WalletID));
+                Context.Respond("Money add success, new balance: " + KeenEcoAdapter.GetBalance(WalletID));
             }
             else
             {
@@ -135,7 +135,7 @@ namespace Garsadex.Commands
             if (PlayerWID == 0) { Context.Respond("Player not found"); return; }
             if (KeenEcoAdapter.ChangeWalletBalance(PlayerWID, amount))
             {
-                Context.Respond("Money add success, new balance: " + KeenEcoAdapter.GetBlance(PlayerWID));
+                Context.Respond("Money add success, new balance: " + KeenEcoAdapter.GetBalance(PlayerWID));
             }
             else
             {
@@ -147,8 +147,8 @@ namespace Garsadex.Commands
         [Permission(VRage.Game.ModAPI.MyPromoteLevel.Admin)]
         public void transfermoney(long FromWallet, long ToWallet, long amount)
         {
-            var FromWamout = KeenEcoAdapter.GetBlance(FromWallet);
-            var ToWamout = KeenEcoAdapter.GetBlance(ToWallet);
+            var FromWamout = KeenEcoAdapter.GetBalance(FromWallet);
+            var ToWamout = KeenEcoAdapter.GetBalance(ToWallet);
             if (KeenEcoAdapter.CanPay(FromWallet, amount))
             {
                 if (KeenEcoAdapter.ChangeWalletBalance(FromWallet, -amount))

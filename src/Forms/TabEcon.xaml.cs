@@ -52,7 +52,7 @@ namespace Garsadex
             if (String.IsNullOrWhiteSpace(combobox_steamid.Text) && string.IsNullOrWhiteSpace(combobox_identityid.Text)) return;
             if (EconControlPanel.TargetIdentityId != 0)
             {
-                long currentBalance = KeenEcoAdapter.GetBlance(EconControlPanel.TargetIdentityId);
+                long currentBalance = KeenEcoAdapter.GetBalance(EconControlPanel.TargetIdentityId);
                 if (long.TryParse(textbox_moneycount.Text, out var newBalanceVal))
                 {
                     if (KeenEcoAdapter.ChangeWalletBalance(EconControlPanel.TargetIdentityId, newBalanceVal))

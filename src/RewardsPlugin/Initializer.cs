@@ -60,10 +60,10 @@ namespace Garsadex
             System.Threading.Thread.CurrentThread.CurrentUICulture = new System.Globalization.CultureInfo("en-US");
             Log.Warn("Init PelviNor");
 
-            bool isConfigCorrupted = false;
+            bool isConfigMissing = false;
 
             if (File.Exists(Path.Combine(StoragePath, "GarsadexRewards.cfg")) == false)
-                isConfigCorrupted = true;
+                isConfigMissing = true;
 
             _config = global::Torch.Persistent<PelviNorConfig>.Load(Path.Combine(StoragePath, "GarsadexRewards.cfg"));
 
@@ -78,7 +78,7 @@ namespace Garsadex
             if (_config.Data.SpellDictionary == null)
                 _config.Data.SpellDictionary = new List<PelviNorConfig.Translate>();
 
-            if (isConfigCorrupted || _config.Data.SpellDictionary.Count < 10)
+            if (isConfigMissing || _config.Data.SpellDictionary.Count < 10)
             {
                 _config.Data.SpellDictionary.Clear();
 
@@ -123,7 +123,7 @@ namespace Garsadex
             tabecon?.Refresh();
         }
 
-        private uint dumb_counter;
+        private uint _updateCounter;
 
         [Obfuscation(Exclude = false, ApplyToMembers = false)]
         public override void Update()
@@ -135,10 +135,10 @@ namespace Garsadex
 
             if (Instance?.Config?.Enabled ?? false)
             {
-                dumb_counter++;
-                if (dumb_counter == 3600) //60sec
+                _updateCounter++;
+                if (_updateCounter == 3600) //60sec
                 {
-                    dumb_counter = 0;
+                    _updateCounter = 0;
                     _logic?.UpdatePerMinute();
                 }
             }

@@ -37,24 +37,24 @@ namespace Garsadex.Systems
 
         public void Start()
         {
-            hookallgridsatstart();
+            HookAllGridsAtStart();
             HookNewGrids();
         }
 
-        private void hookallgridsatstart()
+        private void HookAllGridsAtStart()
         {
             //knjigovodstvo ataker ID-a
             m_lastAttackerIdField = typeof(MySlimBlock).GetField("m_lastAttackerId", BindingFlags.Public | BindingFlags.Instance);
 
-            List<long> npcgridslist = new List<long>();
+            List<long> npcIds = new List<long>();
             foreach (var s in RewardsPlugin.Instance.Config.RewardRules_DestroyNPC)
             {
-                npcgridslist.Add(s.NPC_EntityID);
+                npcIds.Add(s.NPC_EntityID);
             }
 
             //prvo filtriranje
             var entities = MyEntities.GetEntities().OfType<MyCubeGrid>()
-                .Where(x => x.BigOwners.Intersect(npcgridslist).Any() == true);
+                .Where(x => x.BigOwners.Intersect(npcIds).Any() == true);
 
             foreach (MyCubeGrid e in entities)
             {
@@ -91,26 +91,26 @@ namespace Garsadex.Systems
 
             RewardsPlugin.SomeLog("(DestroyBlock) block:" + MsgInfo.targetblock.ToString() + block.TypeId.ToString(), 3);
             ulong SteamId = 0;
-            var fNPC = RewardsPlugin.Instance.Config.RewardRules_DestroyNPC
+            var npcRules = RewardsPlugin.Instance.Config.RewardRules_DestroyNPC
                 .Where(x => x.NPC_EntityID == MsgInfo.npcid);
-            if (!fNPC.Any()) {
+            if (!npcRules.Any()) {
                 RewardsPlugin.SomeLog("RewardRules_DestroyNPC  not found MsgInfo.npcid = " + MsgInfo.npcid, 3);
                 return; }
-            var localNPC_Rule = fNPC.First();
-            var filteredSubtypes = localNPC_Rule.DropRules
+            var npcRule = npcRules.First();
+            var blockRules = npcRule.DropRules
                 .Where(x => x.RuleEnabled == true
                 && x.TargetCubeBlockTypeId.Value == block.TypeId
                 && (x.TargetCubeBlockSubtypeId == block.SubtypeId.String || String.IsNullOrEmpty(x.TargetCubeBlockSubtypeId) == true));
 
-            MyPlayer nearestplayer = null;
-            foreach (var f in filteredSubtypes)
+            MyPlayer rewardedPlayer = null;
+            foreach (var blockRule in blockRules)
             {
-                if (MsgInfo.atackerid == -1 && MsgInfo.distance == -1)
+                if (MsgInfo.attackerid == -1 && MsgInfo.distance == -1)
                 {
-                    nearestplayer = Util.GetNearestPlayer(MsgInfo.delblockpos, f.MaxDistance * f.MaxDistance);
-                    if (nearestplayer != null)
+                    rewardedPlayer = Util.GetNearestPlayer(MsgInfo.delblockpos, blockRule.MaxDistance * blockRule.MaxDistance);
+                    if (rewardedPlayer != null)
                     {
-                        SteamId = (ulong)nearestplayer.Client.SteamUserId;
+                        SteamId = (ulong)rewardedPlayer.Client.SteamUserId;
                         RewardsPlugin.SomeLog("Player in range = " + SteamId, 3);
                     }
                     else { RewardsPlugin.SomeLog("Result: Player  not found in the distance", 3); }
@@ -118,24 +118,24 @@ namespace Garsadex.Systems
                 else
                 {
                     //apply rules
-                    if (MsgInfo.distance > (f.MaxDistance * f.MaxDistance)) 
+                    if (MsgInfo.distance > (blockRule.MaxDistance * blockRule.MaxDistance)) 
                         {
                         SteamId = 0;
-                        RewardsPlugin.SomeLog("Player too far attackerId = " + MsgInfo.atackerid, 3);
+                        RewardsPlugin.SomeLog("Player too far attackerId = " + MsgInfo.attackerid, 3);
                         }
                     else
                         {
-                        SteamId = Util.FindAttacerSteamIdByEntId((long)MsgInfo.atackerid);
-                        nearestplayer = Sync.Players.TryGetPlayerBySteamId(SteamId);
-                        RewardsPlugin.SomeLog("FindAttacker SteamId by EntId  = " + MsgInfo.atackerid + " steamid = " + SteamId, 4);
+                        SteamId = Util.FindAttackerSteamIdByIdentityId((long)MsgInfo.attackerid);
+                        rewardedPlayer = Sync.Players.TryGetPlayerBySteamId(SteamId);
+                        RewardsPlugin.SomeLog("FindAttacker SteamId by EntId  = " + MsgInfo.attackerid + " steamid = " + SteamId, 4);
                         }
                 }
 
-                if (SteamId != 0 && nearestplayer != null)
+                if (SteamId != 0 && rewardedPlayer != null)
                 {
-                    if (NpcRewardPlayer(nearestplayer, f, localNPC_Rule))
+                    if (NpcRewardPlayer(rewardedPlayer, blockRule, npcRule))
                     {
-                        RewardsPlugin.SomeLog("Reward delivered for destroy TabNPC block: " + f.TargetCubeBlockSubtypeId + " to " + SteamId, 3);
+                        RewardsPlugin.SomeLog("Reward delivered for destroy NPC block: " + blockRule.TargetCubeBlockSubtypeId + " to " + SteamId, 3);
                     }
                 }
             }
@@ -149,20 +149,20 @@ namespace Garsadex.Systems
             ownerId = ownerId == 0 ? block.BuiltBy : ownerId;
             if (ownerId == 0) { RewardsPlugin.SomeLog("block owner not found in (OwnerId,BigOwners,BuildBy): " + ownerId, 4); }
 
-            if (block != null && ownerId != 0 && RewardsPlugin.Instance.Config.NPCList_SpeedBooster.ContainsKey(ownerId))
+            if (block != null && ownerId != 0 && RewardsPlugin.Instance.Config.NpcBlockDefinitions.ContainsKey(ownerId))
             {
                 MySlimBlock myslimblock = (MySlimBlock)block;
                 MyDefinitionId BlockDefineId = block.BlockDefinition.Id;
-                if (!RewardsPlugin.Instance.Config.NPCList_SpeedBooster[ownerId].Contains(BlockDefineId)) { RewardsPlugin.SomeLog("return " + BlockDefineId, 4); return; }
+                if (!RewardsPlugin.Instance.Config.NpcBlockDefinitions[ownerId].Contains(BlockDefineId)) { RewardsPlugin.SomeLog("return " + BlockDefineId, 4); return; }
                 long attackerID = (long)m_lastAttackerIdField.GetValue(myslimblock);
                 if (attackerID != 0)
                 {
-                    var AttaciingEntity = MyEntities.GetEntityById(attackerID);
+                    var AttackingEntity = MyEntities.GetEntityById(attackerID);
                     RewardsPlugin.SomeLog("attackerID " + attackerID, 4);
                     Vector3D? blockpos = myslimblock?.WorldPosition;
-                    if (AttaciingEntity != null)
+                    if (AttackingEntity != null)
                     {
-                        var AttackingEntityBlock = AttaciingEntity as IMyCubeBlock;
+                        var AttackingEntityBlock = AttackingEntity as IMyCubeBlock;
                         if (AttackingEntityBlock != null)
                         {
                             var playeridentity = Sync.Players.TryGetIdentity(AttackingEntityBlock.OwnerId);
@@ -173,7 +173,7 @@ namespace Garsadex.Systems
                                 {
                                     distance = Vector3D.DistanceSquared((Vector3D)ownerPosition, (Vector3D)blockpos),
                                     targetblock = BlockDefineId,
-                                    atackerid = AttackingEntityBlock.OwnerId,
+                                    attackerid = AttackingEntityBlock.OwnerId,
                                     msgtype = Util.ItemType.DestroyBlocks,
                                     npcid = ownerId
                                 });
@@ -194,7 +194,7 @@ namespace Garsadex.Systems
                     delblockpos = myslimblock.WorldPosition,
                     distance = -1,
                     targetblock = block.BlockDefinition.Id,
-                    atackerid = -1,
+                    attackerid = -1,
                     msgtype = Util.ItemType.DestroyBlocks,
                 }); 
                 RewardsPlugin.SomeLog("Enqueue ok", 4);
@@ -226,14 +226,14 @@ namespace Garsadex.Systems
             }
 
             //is there any KeenVirtualCash items that NPC can give  
-            var foundnpccash = validreward.FindAll(x => x.TargetTypeIdString == "KeenVirtualCash");
-            foreach (var f in foundnpccash)
+            var npcCash = validreward.FindAll(x => x.TargetTypeIdString == "KeenVirtualCash");
+            foreach (var cash in npcCash)
             {
-                long playerNPCSID = NPCrule.WalletID;
-                if (KeenEcoAdapter.GetBlance((long)playerNPCSID) - f.Amount > 0) 
+                long npcWalletId = NPCrule.WalletID;
+                if (KeenEcoAdapter.GetBalance((long)npcWalletId) - cash.Amount > 0) 
                 {
-                    Util.MoneyRewardPlayer(player.Identity.IdentityId, (decimal)f.Amount,0);
-                    Util.MoneyRewardPlayer((long)playerNPCSID, -(decimal)f.Amount, 0);
+                    Util.MoneyRewardPlayer(player.Identity.IdentityId, (decimal)cash.Amount,0);
+                    Util.MoneyRewardPlayer((long)npcWalletId, -(decimal)cash.Amount, 0);
                 } 
                 else { RewardsPlugin.SomeLog("У нпс кончились деньги!", 1); }
             }
@@ -251,30 +251,30 @@ namespace Garsadex.Systems
                 return false; 
             }
 
-            List<Tuple<MyDefinitionBase, decimal>> defin = new List<Tuple<MyDefinitionBase, decimal>>();
-            foreach (var ru in validreward)
+            List<Tuple<MyDefinitionBase, decimal>> items = new List<Tuple<MyDefinitionBase, decimal>>();
+            foreach (var reward in validreward)
             {
                 MyDefinitionBase definition = null;
-                MyObjectBuilderType tp;
-                if (MyObjectBuilderType.TryParse(ru.TargetTypeId.ToString(), out tp))
+                MyObjectBuilderType itemType;
+                if (MyObjectBuilderType.TryParse(reward.TargetTypeId.ToString(), out itemType))
                 {
-                    MyDefinitionId red = new MyDefinitionId(tp, ru.TargetSubtypeId);
-                    MyDefinitionManager.Static.TryGetDefinition(red, out definition);
+                    MyDefinitionId itemId = new MyDefinitionId(itemType, reward.TargetSubtypeId);
+                    MyDefinitionManager.Static.TryGetDefinition(itemId, out definition);
                 }
 
                 if (definition == null)
                 {
-                    RewardsPlugin.SomeLog("Cant find reward item definition: " + ru.TargetTypeIdString + " " + ru.TargetSubtypeId, 1);
+                    RewardsPlugin.SomeLog("Cant find reward item definition: " + reward.TargetTypeIdString + " " + reward.TargetSubtypeId, 1);
                     continue;
                 }
 
-                defin.Add(new Tuple<MyDefinitionBase, decimal>(definition, (decimal)ru.Amount));
+                items.Add(new Tuple<MyDefinitionBase, decimal>(definition, (decimal)reward.Amount));
             }
-            foreach (var d in defin)
+            foreach (var item in items)
             {
-                RewardsPlugin.SomeLog("AddToInv-" + character.Name + " item: " + d.Item1.Id.SubtypeName + " amount: " + d.Item2, 4);
-                if (RewardsPlugin.Instance.Config.ForceInvPush) { Util.AddToInventories(player, (decimal)d.Item2, d.Item1.Id, true); }
-                else { Util.AddToInventories(player, (decimal)d.Item2, d.Item1.Id, false); }
+                RewardsPlugin.SomeLog("AddToInv-" + character.Name + " item: " + item.Item1.Id.SubtypeName + " amount: " + item.Item2, 4);
+                if (RewardsPlugin.Instance.Config.ForceInvPush) { Util.AddToInventories(player, (decimal)item.Item2, item.Item1.Id, true); }
+                else { Util.AddToInventories(player, (decimal)item.Item2, item.Item1.Id, false); }
             }
 
             return true;

@@ -43,7 +43,7 @@ namespace Garsadex
             public MyDefinitionId targetblock;
             public Vector3D delblockpos;
             public MyCubeGrid grid;
-            public long atackerid;
+            public long attackerid;
             public double distance;
             public ItemType msgtype;
             public long npcid;
@@ -130,7 +130,7 @@ namespace Garsadex
 
         public static void RewardPlayer(ulong steamid, ItemType forwhat)
         {
-            List<PelviNorConfig.RewardRule> mods = new List<PelviNorConfig.RewardRule>();
+            List<PelviNorConfig.RewardRule> rewards = new List<PelviNorConfig.RewardRule>();
             if (forwhat == ItemType.PlayTime)
             {
                 if (RewardsPlugin.Instance.Config.RewardRules_PlayTime.Count > 0)
@@ -140,7 +140,7 @@ namespace Garsadex
                     {
                         if (rnd.NextDouble() < item.Chance)
                         {
-                            mods.Add(item);
+                            rewards.Add(item);
                             RewardsPlugin.SomeLog("PlayTime item received: " + item.TargetTypeIdString + "  " + item.TargetSubtypeId, 2);
                         }
                     }
@@ -162,26 +162,26 @@ namespace Garsadex
                             RewardsPlugin.SomeLog("(DBG rand) rchance = " + dbl.ToString() + "/ichance = " + item.Chance.ToString(), 4);
                             if (dbl <= item.Chance)
                             {
-                                mods.Add(item);
+                                rewards.Add(item);
                                 RewardsPlugin.SomeLog("Vote item received!(" + item.TargetTypeIdString + "/" + item.TargetSubtypeId + ")", 2);
                             }
                         }
                     }
                 }
             }
-            var votedPlayer = Sync.Players.GetOnlinePlayers().ToList().Find(x => x.Id.SteamId == steamid);
-            if (votedPlayer == null)
+            var player = Sync.Players.GetOnlinePlayers().ToList().Find(x => x.Id.SteamId == steamid);
+            if (player == null)
             {
                 return;
             }
 
-            var ECash = mods.FindAll(x => x.TargetTypeIdString == "KeenVirtualCash");
-            foreach (var item in ECash)
+            var cashRewards = rewards.FindAll(x => x.TargetTypeIdString == "KeenVirtualCash");
+            foreach (var item in cashRewards)
             {
-                MoneyRewardPlayer(votedPlayer.Identity.IdentityId, (decimal)item.Amount, steamid);
+                MoneyRewardPlayer(player.Identity.IdentityId, (decimal)item.Amount, steamid);
             }
 
-            if (mods.Count > 0)
+            if (rewards.Count > 0)
             {
                 if (forwhat == ItemType.PlayTime)
                 {
@@ -192,42 +192,42 @@ namespace Garsadex
                     SendMsg(RewardsPlugin.Instance.Config.SpellDictionary[4].Value, steamid);
                 }
             }
-            mods.RemoveAll(x => x.TargetTypeIdString == "KeenVirtualCash");
-            MyCharacter Body = votedPlayer.Character;
+            rewards.RemoveAll(x => x.TargetTypeIdString == "KeenVirtualCash");
+            MyCharacter Body = player.Character;
             if (Body == null)
             {
                 RewardsPlugin.SomeLog("Votes Player has no body. Maybe he are dead." + steamid.ToString(), 4);
                 return;
             }
             List<Tuple<MyDefinitionBase, decimal>> realItems = new List<Tuple<MyDefinitionBase, decimal>>();
-            foreach (PelviNorConfig.RewardRule vdf in mods)
+            foreach (PelviNorConfig.RewardRule rule in rewards)
             {
                 MyDefinitionBase commonDefinition = null;
 
-                if (MyObjectBuilderType.TryParse(vdf.TargetTypeId.ToString(), out var definitionType))
+                if (MyObjectBuilderType.TryParse(rule.TargetTypeId.ToString(), out var definitionType))
                 {
-                    var itemId = new MyDefinitionId(definitionType, vdf.TargetSubtypeId);
+                    var itemId = new MyDefinitionId(definitionType, rule.TargetSubtypeId);
 
                     MyDefinitionManager.Static.TryGetDefinition(itemId, out commonDefinition);
                 }
                 if (commonDefinition == null)
                 {
-                    RewardsPlugin.SomeLog("Cant find reward item definition: " + vdf.TargetTypeIdString + " " + vdf.TargetSubtypeId, 1);
+                    RewardsPlugin.SomeLog("Cant find reward item definition: " + rule.TargetTypeIdString + " " + rule.TargetSubtypeId, 1);
                     continue;
                 }
 
-                realItems.Add(new Tuple<MyDefinitionBase, decimal>(commonDefinition, (decimal)vdf.Amount));
+                realItems.Add(new Tuple<MyDefinitionBase, decimal>(commonDefinition, (decimal)rule.Amount));
             }
-            foreach (Tuple<MyDefinitionBase, decimal> vdf in realItems)
+            foreach (Tuple<MyDefinitionBase, decimal> item in realItems)
             {
-                RewardsPlugin.SomeLog("AddToInv-" + Body.DisplayNameText + " item: " + vdf.Item1.Id.SubtypeName + " amount: " + vdf.Item2.ToString(), 4);
+                RewardsPlugin.SomeLog("AddToInv-" + Body.DisplayNameText + " item: " + item.Item1.Id.SubtypeName + " amount: " + item.Item2.ToString(), 4);
                 if (RewardsPlugin.Instance.Config.ForceInvPush)
                 {
-                    AddToInventories(votedPlayer, vdf.Item2, vdf.Item1.Id, true);
+                    AddToInventories(player, item.Item2, item.Item1.Id, true);
                 }
                 else
                 {
-                    AddToInventories(votedPlayer, vdf.Item2, vdf.Item1.Id, false);
+                    AddToInventories(player, item.Item2, item.Item1.Id, false);
                 }
             }
         }
@@ -245,7 +245,7 @@ namespace Garsadex
 
         public static decimal AddToInventories(MyPlayer collectingPlayer, decimal quantity, MyDefinitionId definitionId, bool forceInvPush)
         {
-            MyFixedPoint num = (MyFixedPoint)quantity;
+            MyFixedPoint remaining = (MyFixedPoint)quantity;
             List<MyEntity> Storages = new List<MyEntity>();
             if (collectingPlayer.Controller.ControlledEntity is IMyCubeBlock myCubeBlock)
             {
@@ -265,31 +265,31 @@ namespace Garsadex
                 }
             }
 
-            if (num > (MyFixedPoint)0)
+            if (remaining > (MyFixedPoint)0)
             {
                 MyInventory inventory = collectingPlayer.Character.GetInventory();
                 if (inventory != null)
                 {
-                    MyFixedPoint num2;
+                    MyFixedPoint fits;
                     if (!forceInvPush)
                     {
-                        num2 = inventory.ComputeAmountThatFits(definitionId);
+                        fits = inventory.ComputeAmountThatFits(definitionId);
                     }
                     else
                     {
-                        num2 = num;
+                        fits = remaining;
                     }
 
-                    if (num <= num2)
+                    if (remaining <= fits)
                     {
-                        if (InventoryAdd(inventory, num, definitionId, forceInvPush))
+                        if (InventoryAdd(inventory, remaining, definitionId, forceInvPush))
                         {
-                            num = 0;
+                            remaining = 0;
                         }
                     }
-                    else if (InventoryAdd(inventory, num2, definitionId, forceInvPush))
+                    else if (InventoryAdd(inventory, fits, definitionId, forceInvPush))
                     {
-                        num -= num2;
+                        remaining -= fits;
                     }
 
                     inventory.Refresh();
@@ -297,28 +297,28 @@ namespace Garsadex
             }
             foreach (MyEntity cont in Storages)
             {
-                if (num > (MyFixedPoint)0)
+                if (remaining > (MyFixedPoint)0)
                 {
                     MyInventory inventory = cont.GetInventory();
-                    var cout = inventory.ComputeAmountThatFits(definitionId);
-                    if (num <= cout)
+                    var fits = inventory.ComputeAmountThatFits(definitionId);
+                    if (remaining <= fits)
                     {
-                        if (InventoryAdd(inventory, num, definitionId, forceInvPush))
+                        if (InventoryAdd(inventory, remaining, definitionId, forceInvPush))
                         {
-                            num = 0;
+                            remaining = 0;
                         }
                     }
                     else
-                    if (InventoryAdd(inventory, cout, definitionId, forceInvPush))
+                    if (InventoryAdd(inventory, fits, definitionId, forceInvPush))
                     {
-                        num -= cout;
+                        remaining -= fits;
                     }
 
                     inventory.Refresh();
                 }
             }
 
-            return (decimal)num;
+            return (decimal)remaining;
         }
 
         public static MyPlayer GetNearestPlayer(Vector3D basepos, double maxdist)
@@ -327,10 +327,10 @@ namespace Garsadex
             MyPlayer thatPlayer = null;
             foreach (MyPlayer player in MySession.Static.Players.GetOnlinePlayers())
             {
-                IMyControllableEntity playerslochar = player.Controller.ControlledEntity;
-                if (playerslochar != null)
+                IMyControllableEntity controlledEntity = player.Controller.ControlledEntity;
+                if (controlledEntity != null)
                 {
-                    Vector3D playerTranslation = playerslochar.Entity.WorldMatrix.Translation;
+                    Vector3D playerTranslation = controlledEntity.Entity.WorldMatrix.Translation;
                     double dist2 = Vector3D.DistanceSquared(basepos, playerTranslation);
                     if (dist2 < dist && dist2 < maxdist)
                     {
@@ -343,11 +343,11 @@ namespace Garsadex
             return thatPlayer;
         }
 
-        public static ulong FindAttacerSteamIdByEntId(long entid)
+        public static ulong FindAttackerSteamIdByIdentityId(long identityId)
         {
             ulong steamid = 999999ul;
-            MySession.Static.Players.TryGetPlayerId(entid, out var AttackerId);
-            steamid = AttackerId.SteamId;
+            MySession.Static.Players.TryGetPlayerId(identityId, out var attackerId);
+            steamid = attackerId.SteamId;
             return steamid;
         }
 
