@@ -25,8 +25,7 @@ namespace Garsadex
 			}
 			else
 			{
-				string v = "(GetBalance) - wallet not found for walletID: " + walletID.ToString();
-				RewardsPlugin.SomeLog(v);
+				RewardsPlugin.SomeLog("(GetBalance) - wallet not found for walletID: " + walletID);
 				return 0;
 			}
 		}
@@ -44,8 +43,7 @@ namespace Garsadex
 			}
 			else
 			{
-				string v = "(CanPay) - wallet not found for walletID: " + walletID.ToString();
-				RewardsPlugin.SomeLog(v);
+				RewardsPlugin.SomeLog("(CanPay) - wallet not found for walletID: " + walletID);
 				return false;
 			}
 		}
@@ -77,8 +75,7 @@ namespace Garsadex
 				}
 			}
 			{
-				string v = "(ChangeWalletBalance) - wallet not found for walletID :" + walletID.ToString();
-				RewardsPlugin.SomeLog(v);
+				RewardsPlugin.SomeLog("(ChangeWalletBalance) - wallet not found for walletID :" + walletID);
 				return false;
 			}
 		}

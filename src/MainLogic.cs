@@ -122,7 +122,7 @@ namespace Garsadex
 
         private void EntityAdd(Util.MsgInfo MsgInfo)
         {
-            MyAPIGateway.Utilities.InvokeOnGameThread((Action) (() =>
+            MyAPIGateway.Utilities.InvokeOnGameThread(() =>
             {
                 RewardsPlugin.SomeLog("EntityAdd start." + MsgInfo.grid.EntityId.ToString(), 4);
                 MyCubeGrid myCubeGrid = MsgInfo.grid;
@@ -141,7 +141,7 @@ namespace Garsadex
                     RewardsPlugin.SomeLog("myCubeGrid.OnFatBlockRemoved += OnFatBlockRemoved hook done ! +  Name" +
                                           myCubeGrid.DisplayName + " owner: " + myCubeGrid.BigOwners.FirstOrDefault(), 4);
                 }
-            }), "ModAPI");
+            }, "ModAPI");
         }
 
         private static void VoteFromSite(Util.MsgInfo MsgInfo)
@@ -184,8 +184,7 @@ namespace Garsadex
         private double GrabCurrentTime()
         {
             TimeSpan t = DateTime.UtcNow - new DateTime(1970, 1, 1, 0, 0, 0);
-            double secondsSinceEpoch = t.TotalSeconds;
-            return secondsSinceEpoch;
+            return t.TotalSeconds;
         }
 
         private void PreInitPlayerJoin(IPlayer player)
@@ -234,12 +233,8 @@ namespace Garsadex
 
             var elapsed = GrabCurrentTime() - RewardsPlugin.Instance.ConfigH.TimeStamps[SteamId];
             RewardsPlugin.Instance.ConfigH.TimeStamps[SteamId] = GrabCurrentTime();
-            bool anticonfigAFK = true;
-            if (anticonfigAFK)
-            {
-                isAFK = CheckPosition(SteamId);
-                AddPosition(SteamId);
-            }
+            isAFK = CheckPosition(SteamId);
+            AddPosition(SteamId);
 
             Util.TimeInfo timeInfo;
             if (RewardsPlugin.Instance.ConfigH.TimeCache.TryGetValue(SteamId, out timeInfo))
@@ -266,7 +261,6 @@ namespace Garsadex
             if (player == null)
                 return;
 
-            var actualpos = player.GetPosition();
             if (!RewardsPlugin.Instance.ConfigH.PosCache.ContainsKey(SteamId))
                 RewardsPlugin.Instance.ConfigH.PosCache.Add(SteamId, player.GetPosition());
             else
@@ -279,7 +273,6 @@ namespace Garsadex
             if (player == null)
                 return false;
 
-            var actualpos = player.GetPosition();
             if (RewardsPlugin.Instance.ConfigH.PosCache.ContainsKey(SteamId))
             {
                 if (RewardsPlugin.Instance.ConfigH.PosCache[SteamId].Equals(player.GetPosition()))

@@ -13,7 +13,6 @@ using System.Reflection;
 namespace Garsadex
 {
 	[System.Reflection.Obfuscation(Exclude = true, ApplyToMembers = true)]
-	[System.Reflection.Obfuscation(Exclude = true, ApplyToMembers = true)]
 	public class PelviNorConfig : ViewModel
 	{
 

@@ -28,7 +28,7 @@ namespace Garsadex.Commands
                 }
             }
 
-            if (RewardsPlugin.Instance._logic.CommandsTimeouts.TryGetValue(SID, out var NullTime))
+            if (RewardsPlugin.Instance._logic.CommandsTimeouts.TryGetValue(SID, out _))
             {
                 RewardsPlugin.Instance._logic.CommandsTimeouts[SID] = DateTime.Now;
             }
@@ -82,7 +82,7 @@ namespace Garsadex.Commands
                 }
             }
 
-            if (RewardsPlugin.Instance._logic.CommandsTimeouts.TryGetValue(SID, out var NullTime))
+            if (RewardsPlugin.Instance._logic.CommandsTimeouts.TryGetValue(SID, out _))
             {
                 RewardsPlugin.Instance._logic.CommandsTimeouts[SID] = DateTime.Now;
             }
@@ -106,7 +106,7 @@ namespace Garsadex.Commands
         public void checkbalanceplayer(ulong SteamID)
         {
 
-            long PlayerWID = MySession.Static.Players.TryGetIdentityId((ulong)SteamID);
+            long PlayerWID = MySession.Static.Players.TryGetIdentityId(SteamID);
             if (PlayerWID == 0) { Context.Respond("Player not found"); return; }
             Context.Respond("Wallet balance: " + KeenEcoAdapter.GetBalance(PlayerWID));
 
@@ -131,7 +131,7 @@ namespace Garsadex.Commands
         public void addmoneyplayer(ulong SteamId, long amount)
         {
 
-            long PlayerWID = MySession.Static.Players.TryGetIdentityId((ulong)SteamId);
+            long PlayerWID = MySession.Static.Players.TryGetIdentityId(SteamId);
             if (PlayerWID == 0) { Context.Respond("Player not found"); return; }
             if (KeenEcoAdapter.ChangeWalletBalance(PlayerWID, amount))
             {

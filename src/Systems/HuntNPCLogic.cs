@@ -110,7 +110,7 @@ namespace Garsadex.Systems
                     rewardedPlayer = Util.GetNearestPlayer(MsgInfo.delblockpos, blockRule.MaxDistance * blockRule.MaxDistance);
                     if (rewardedPlayer != null)
                     {
-                        SteamId = (ulong)rewardedPlayer.Client.SteamUserId;
+                        SteamId = rewardedPlayer.Client.SteamUserId;
                         RewardsPlugin.SomeLog("Player in range = " + SteamId, 3);
                     }
                     else { RewardsPlugin.SomeLog("Result: Player  not found in the distance", 3); }
@@ -125,7 +125,7 @@ namespace Garsadex.Systems
                         }
                     else
                         {
-                        SteamId = Util.FindAttackerSteamIdByIdentityId((long)MsgInfo.attackerid);
+                        SteamId = Util.FindAttackerSteamIdByIdentityId(MsgInfo.attackerid);
                         rewardedPlayer = Sync.Players.TryGetPlayerBySteamId(SteamId);
                         RewardsPlugin.SomeLog("FindAttacker SteamId by EntId  = " + MsgInfo.attackerid + " steamid = " + SteamId, 4);
                         }
@@ -230,10 +230,10 @@ namespace Garsadex.Systems
             foreach (var cash in npcCash)
             {
                 long npcWalletId = NPCrule.WalletID;
-                if (KeenEcoAdapter.GetBalance((long)npcWalletId) - cash.Amount > 0) 
+                if (KeenEcoAdapter.GetBalance(npcWalletId) - cash.Amount > 0) 
                 {
                     Util.MoneyRewardPlayer(player.Identity.IdentityId, (decimal)cash.Amount,0);
-                    Util.MoneyRewardPlayer((long)npcWalletId, -(decimal)cash.Amount, 0);
+                    Util.MoneyRewardPlayer(npcWalletId, -(decimal)cash.Amount, 0);
                 } 
                 else { RewardsPlugin.SomeLog("У нпс кончились деньги!", 1); }
             }
@@ -273,8 +273,8 @@ namespace Garsadex.Systems
             foreach (var item in items)
             {
                 RewardsPlugin.SomeLog("AddToInv-" + character.Name + " item: " + item.Item1.Id.SubtypeName + " amount: " + item.Item2, 4);
-                if (RewardsPlugin.Instance.Config.ForceInvPush) { Util.AddToInventories(player, (decimal)item.Item2, item.Item1.Id, true); }
-                else { Util.AddToInventories(player, (decimal)item.Item2, item.Item1.Id, false); }
+                if (RewardsPlugin.Instance.Config.ForceInvPush) { Util.AddToInventories(player, item.Item2, item.Item1.Id, true); }
+                else { Util.AddToInventories(player, item.Item2, item.Item1.Id, false); }
             }
 
             return true;

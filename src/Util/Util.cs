@@ -265,7 +265,7 @@ namespace Garsadex
                 }
             }
 
-            if (remaining > (MyFixedPoint)0)
+            if (remaining > 0)
             {
                 MyInventory inventory = collectingPlayer.Character.GetInventory();
                 if (inventory != null)
@@ -297,7 +297,7 @@ namespace Garsadex
             }
             foreach (MyEntity cont in Storages)
             {
-                if (remaining > (MyFixedPoint)0)
+                if (remaining > 0)
                 {
                     MyInventory inventory = cont.GetInventory();
                     var fits = inventory.ComputeAmountThatFits(definitionId);
@@ -345,10 +345,8 @@ namespace Garsadex
 
         public static ulong FindAttackerSteamIdByIdentityId(long identityId)
         {
-            ulong steamid = 999999ul;
             MySession.Static.Players.TryGetPlayerId(identityId, out var attackerId);
-            steamid = attackerId.SteamId;
-            return steamid;
+            return attackerId.SteamId;
         }
 
         public static bool InventoryAdd(IMyInventory inventory, MyFixedPoint amount, MyDefinitionId definitionId, bool forcepush)
