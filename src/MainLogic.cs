@@ -228,7 +228,7 @@ namespace Garsadex
 
         private void AddTime(ulong SteamId)
         {
-            bool isAFK = false;
+            bool isAFK;
             CheckForData(SteamId);
 
             var elapsed = GrabCurrentTime() - RewardsPlugin.Instance.ConfigH.TimeStamps[SteamId];
