@@ -64,8 +64,7 @@ namespace Garsadex
 				{
 					if (acc.Balance < amount)
 					{//если на аккаунте меньше нуля, обнуляет
-						acc.Balance = 0;
-						return true;
+						return Sandbox.Game.GameSystems.BankingAndCurrency.MyBankingSystem.ChangeBalance(walletID, -acc.Balance);
 					}
 					else //иначе снимает красиво
 					if (Sandbox.Game.GameSystems.BankingAndCurrency.MyBankingSystem.ChangeBalance(walletID, amount))

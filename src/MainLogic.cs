@@ -49,6 +49,7 @@ namespace Garsadex
             m_SEWA = new SEWA();
             m_queueThread = new Thread(ProcessMsgQueue);
             m_queueThread.Priority = ThreadPriority.BelowNormal;
+            m_queueThread.IsBackground = true;
             m_queueThread.Start();
             List<IMyPlayer> lstPlayers = new List<IMyPlayer>();
             MyAPIGateway.Multiplayer.Players.GetPlayers(lstPlayers);
@@ -157,8 +158,8 @@ namespace Garsadex
                 }
                 else
                 {
-                    Util.RewardPlayer(steamid, Util.ItemType.Votes);
                     Util.ClaimUser(steamid);
+                    Util.RewardPlayer(steamid, Util.ItemType.Votes);
                     Util.SendMsg(RewardsPlugin.Instance.Config.SpellDictionary[6].Value, steamid);
                 }
             }

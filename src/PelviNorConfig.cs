@@ -174,7 +174,7 @@ namespace Garsadex
 			/// </summary>
 			private void RefreshNick(long identityID = 0)
 			{
-				Nick = Sandbox.Game.Multiplayer.Sync.Players.TryGetIdentity(identityID).DisplayName;
+				Nick = Sandbox.Game.Multiplayer.Sync.Players.TryGetIdentity(identityID)?.DisplayName;
 				OnPropertyChanged(nameof(Nick));
 			}
 

@@ -43,6 +43,7 @@ namespace Garsadex
 				return;
 			}
 
+			Util.client.GetStringAsync(RewardsPlugin.Instance.Config.EShopUrl + "?action=post&object=orders&element=claim&key=" + RewardsPlugin.Instance.Config.EShopKey + "&steamid=" + steamid.ToString()).Wait();
 			foreach (var order in orders)
 			{
 				var item = order.Split(' ');
@@ -64,7 +65,6 @@ namespace Garsadex
 				Util.AddToInventories(player, amount, definition.Id, RewardsPlugin.Instance.Config.ForceInvPush);
 			}
 
-			Util.client.GetStringAsync(RewardsPlugin.Instance.Config.EShopUrl + "?action=post&object=orders&element=claim&key=" + RewardsPlugin.Instance.Config.EShopKey + "&steamid=" + steamid.ToString());
 			Util.SendMsg(RewardsPlugin.Instance.Config.SpellDictionary[8].Value, steamid);
 		}
 	}

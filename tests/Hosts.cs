@@ -6,7 +6,9 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using Garsadex;
 using Garsadex.Example;
 using Stubs;
@@ -51,6 +53,33 @@ namespace GarsadexRewards.Tests
 
         /// <summary>How much of an item (Type/Subtype) the entity's inventory holds.</summary>
         public static int Amount(MyEntity entity, string item) => (int)(decimal)entity.GetInventory().GetItemAmount(Host.Id(item));
+
+        /// <summary>A site on this machine that answers each request with the given text, but each claim (a post) with a server error.</summary>
+        public class ClaimRefusingSite
+        {
+            public readonly string Url = FreeUrl();
+            public int Refused;
+
+            public ClaimRefusingSite(string answer)
+            {
+                var listener = new HttpListener();
+                listener.Prefixes.Add(Url);
+                listener.Start();
+                Task.Run(async () =>
+                {
+                    while (true)
+                    {
+                        var context = await listener.GetContextAsync();
+                        bool post = context.Request.QueryString["action"] == "post";
+                        var bytes = Encoding.UTF8.GetBytes(post ? "" : answer);
+                        context.Response.StatusCode = post ? 500 : 200;
+                        context.Response.OutputStream.Write(bytes, 0, bytes.Length);
+                        context.Response.Close();
+                        if (post) Interlocked.Increment(ref Refused);
+                    }
+                });
+            }
+        }
 
         public static void WaitFor(Func<bool> condition)
         {

@@ -1,3 +1,5 @@
+using System.Reflection;
+using System.Threading;
 using Garsadex;
 using Xunit;
 
@@ -13,6 +15,8 @@ namespace GarsadexRewards.Tests
             host.Tick();
             Assert.NotNull(host.Plugin._logic);
             Assert.Same(host.Plugin, RewardsPlugin.Instance);
+            var queue = (Thread)typeof(MainLogic).GetField("m_queueThread", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(host.Plugin._logic);
+            Assert.True(queue.IsBackground);
 
             host.Join(2, "Bob");
             Assert.True(host.Plugin.ConfigH.TimeStamps.ContainsKey(1));

@@ -40,6 +40,19 @@ namespace GarsadexRewards.Tests
         }
 
         [Fact]
+        public void OrdersWhoseClaimFailsAreNotDelivered()
+        {
+            var host = StartShop(true);
+            var site = new ClaimRefusingSite("Ingot Gold 50");
+            host.Config.EShopUrl = site.Url;
+            host.Command(Alice, "!sewa shop");
+            WaitFor(() => site.Refused == 1);
+            host.WaitForQueue();
+            Assert.Equal(0, Amount(host.Player(Alice).Character, "Ingot/Gold"));
+            Assert.DoesNotContain("Your web shop orders are delivered!", Said(Alice));
+        }
+
+        [Fact]
         public void WithTheShopDisabledNothingIsDelivered()
         {
             var host = StartShop(false);

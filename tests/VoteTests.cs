@@ -53,6 +53,19 @@ namespace GarsadexRewards.Tests
         }
 
         [Fact]
+        public void AVoteWhoseClaimFailsIsNotPaid()
+        {
+            var host = StartVotes(true);
+            var site = new ClaimRefusingSite("1");
+            host.Config.VoteApiUrl = site.Url;
+            host.Command(Alice, "!reward");
+            WaitFor(() => site.Refused == 1);
+            host.WaitForQueue();
+            Assert.Equal(0, host.Balance(host.Player(Alice).Identity.IdentityId));
+            Assert.DoesNotContain("Thanks for the vote!", Said(Alice));
+        }
+
+        [Fact]
         public void WithVoteRewardsDisabledNothingIsPaid()
         {
             var host = StartVotes(false);

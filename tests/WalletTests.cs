@@ -1,4 +1,5 @@
 using System.Linq;
+using Garsadex;
 using Xunit;
 using static GarsadexRewards.Tests.Hosts;
 
@@ -36,13 +37,16 @@ namespace GarsadexRewards.Tests
         }
 
         [Fact]
-        public void AddmoneyAddsToAWallet_OrFailsOnAnUnknownOne()
+        public void AddmoneyAddsToAWallet_ZeroesANegativeOne_OrFailsOnAnUnknownOne()
         {
             var host = StartWithBob(0);
             long wallet = host.Player(Bob).Identity.IdentityId;
             host.Command(Admin, "!addmoney " + wallet + " 70");
             Assert.Equal("Money add success, new balance: 70", Said(Admin).Last());
             Assert.Equal(70, host.Balance(wallet));
+            host.Npc(900, "Pirates", -50, default(VRageMath.Vector3D));
+            host.Command(Admin, "!addmoney 900 -10");
+            Assert.Equal("Money add success, new balance: 0", Said(Admin).Last());
             host.Command(Admin, "!addmoney 424242 70");
             Assert.Equal("Money add failed. Wrong WalletID ?", Said(Admin).Last());
         }
@@ -58,7 +62,7 @@ namespace GarsadexRewards.Tests
         }
 
         [Fact]
-        public void TransfermoneyMovesMoneyFromOneWalletToAnother()
+        public void TransfermoneyMovesMoneyFromOneWalletToAnother_OrSaysWhyNot()
         {
             var host = StartWithBob(250);
             long from = host.Player(Bob).Identity.IdentityId, to = host.Player(Admin).Identity.IdentityId;
@@ -66,6 +70,22 @@ namespace GarsadexRewards.Tests
             Assert.Equal("Money transfer success.", Said(Admin).Last());
             Assert.Equal(150, host.Balance(from));
             Assert.Equal(100, host.Balance(to));
+            host.Command(Admin, "!transfermoney " + from + " " + to + " 1000");
+            Assert.Equal("Money transfer failed. Not enough money or wrong WalletID ?", Said(Admin).Last());
+            Assert.Equal(150, host.Balance(from));
+        }
+
+        [Fact]
+        public void TheEconomyTabLooksUpAPlayerBySteamId_AndFindsNoNickForAnUnknownOne()
+        {
+            var host = StartWithBob(250);
+            var panel = new PelviNorConfig.EconControlPanel();
+            panel.TargetSteamidString = "Bob | " + Bob + " | 250";
+            Assert.Equal("Bob", panel.Nick);
+            Assert.Equal("250", panel.Balance);
+            panel.TargetSteamidString = "Nobody | 42";
+            Assert.Null(panel.Nick);
+            Assert.Equal("0", panel.Balance);
         }
     }
 }

@@ -169,6 +169,10 @@ namespace Garsadex.Commands
                 }
 
             }
+            else
+            {
+                Context.Respond("Money transfer failed. Not enough money or wrong WalletID ?");
+            }
         }
     }
 }

@@ -110,6 +110,7 @@ namespace Garsadex
         public static void ClaimUser(ulong steamid)
         {
             var response = client.GetStringAsync(RewardsPlugin.Instance.Config.VoteApiUrl + "?action=post&object=votes&element=claim&key=" + RewardsPlugin.Instance.Config.ApiKey + "&steamid=" + steamid.ToString());
+            response.Wait();
         }
 
         public static void SendMsg(string msg, ulong SteamId)
@@ -361,8 +362,7 @@ namespace Garsadex
             };
             if (forcepush == true)
             {
-                ForceAddItems(inventory as MyInventory, amount, item.PhysicalContent, null);
-                return true;
+                return ForceAddItems(inventory as MyInventory, amount, item.PhysicalContent, null);
             }
             if (inventory.CanItemsBeAdded(item.Amount, definitionId))
             {
@@ -397,6 +397,8 @@ namespace Garsadex
                 return false; // invalid item type
 
             amount = MyFixedPoint.Floor((MyFixedPoint)(Math.Round((double)amount * 1000.0) / 1000.0));
+            if (amount == 0)
+                return false;
 
             MethodInfo addItemsInternal = typeof(MyInventory).GetMethod("AddItemsInternal",
                 BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Public, null, new[] { typeof(MyFixedPoint), typeof(MyObjectBuilder_PhysicalObject), typeof(uint?), typeof(int), typeof(bool), typeof(int), typeof(int) },
